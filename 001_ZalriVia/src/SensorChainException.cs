@@ -1,0 +1,16 @@
+namespace ZalriVia
+{
+    /// Represents ZalriVia errors.
+    public class SensorChainException : System.Exception
+    {
+        /// The ZalriVia specific cause of exception.
+        public readonly string Message;
+        /// Constructs an exception object.
+        public SensorChainException(string message)
+        {
+            // This field hides Exception.Message, so catch blocks must read it through
+            // SensorChainException.
+            Message = message;
+        }
+    }
+}
