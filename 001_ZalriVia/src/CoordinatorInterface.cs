@@ -32,7 +32,7 @@ namespace ZalriVia
                 Sync();
                 // A register read confirms that a coordinator answers, not just that something
                 // echoes the sync byte.
-                GetCachedRegister(ZalriViaModule.Coordinator, ZalriViaRegister.Meta);
+                GetCachedRegister(ZalriViaModule.Coordinator, ZalriViaRegister.System);
             }
             catch
             {
@@ -62,7 +62,7 @@ namespace ZalriVia
                     if (!SensorChain.CoordinatorRecovery)
                     {
                         Sync();
-                        GetCachedRegister(ZalriViaModule.Coordinator, ZalriViaRegister.Meta);
+                        GetCachedRegister(ZalriViaModule.Coordinator, ZalriViaRegister.System);
                     }
                     else
                     {

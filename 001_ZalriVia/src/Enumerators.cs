@@ -171,6 +171,7 @@ namespace ZalriVia
 		RfChannel = 0x0021,
 		SyncWord = 0x0022,
 		ModuleCapabilities = 0x0024,
+		ModuleCapabilities2 = 0x0025,
 		OriginalSerialNumber = 0x0030,
 
 		// backups

@@ -16,6 +16,14 @@ namespace ZalriVia
         }
     }
 
+    /// <summary>
+    /// Line counts for HexFile(byte lines): a module's EEPROM image is 0x40 lines of 16 bytes.
+    /// </summary>
+    public static class HexWidth
+    {
+        public const byte WordForWordRamWidth = 0x40;
+    }
+
     public class HexFile
     {
         ArrayList hexfile;

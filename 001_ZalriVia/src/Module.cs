@@ -104,7 +104,7 @@ namespace ZalriVia
 
         public bool Reset()
         {
-            return Reset(ZalriViaResetMode.Normal);
+            return Reset(ZalriViaResetMode.Main);
         }
 
         public bool Reset(ZalriViaResetMode resetMode)
@@ -144,37 +144,37 @@ namespace ZalriVia
 
         private ushort CompassX
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Compass_X); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.CompassX); }
         }
 
         private ushort CompassY
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Compass_Y); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.CompassY); }
         }
 
         private ushort CompassZ
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Compass_Z); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.CompassZ); }
         }
 
         private ushort AccelerometerX
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Accelerometer_X); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.AccelerometerX); }
         }
 
         private ushort AccelerometerY
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Accelerometer_Y); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.AccelerometerY); }
         }
 
         private ushort AccelerometerZ
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Accelerometer_Z); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.AccelerometerZ); }
         }
 
         public ushort BatteryVoltage
         {
-            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.Battery_Voltage); }
+            get { return chain.Coordinator.GetCachedRegister(module, ZalriViaRegister.BatteryVoltage); }
         }
 
         public ushort Temperature
@@ -260,7 +260,7 @@ namespace ZalriVia
         {
             get
             {
-                ushort[] register = chain.Coordinator.GetCachedRegister(module, ZalriViaRegisterSequence.AllRegisters);
+                ushort[] register = chain.Coordinator.GetCachedRegister(module, ZalriViaRegisterSequence.All);
                 ZalriViaAllRegisters tmp;
 
                 tmp = new ZalriViaAllRegisters();

@@ -151,11 +151,11 @@ namespace ZalriVia
             // value. This order must match the values of ZalriViaModule.
             Modules.Add(new Module(this, ZalriViaModule.Coordinator));
             Modules.Add(new Module(this, ZalriViaModule.Boom));
-            Modules.Add(new Module(this, ZalriViaModule.Sensor1));
-            Modules.Add(new Module(this, ZalriViaModule.Sensor2));
-            Modules.Add(new Module(this, ZalriViaModule.Sensor3));
-            Modules.Add(new Module(this, ZalriViaModule.Sensor4));
-            Modules.Add(new Module(this, ZalriViaModule.Sensor5));
+            Modules.Add(new Module(this, ZalriViaModule.PitchRollCompass));
+            Modules.Add(new Module(this, ZalriViaModule.ArticulatedBoom));
+            Modules.Add(new Module(this, ZalriViaModule.Arm));
+            Modules.Add(new Module(this, ZalriViaModule.Bucket));
+            Modules.Add(new Module(this, ZalriViaModule.Tilt));
             
         }
 
@@ -244,7 +244,7 @@ namespace ZalriVia
             {
                 // Each module has its own 8-byte slot starting at 0x68. The coordinator is pointed
                 // at that slot, e.g. module 2 uses 0x78.
-                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress((ushort)(0x68 + 8 * (byte)module), ZalriViaEepromUse.Regular);
+                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress((ushort)(0x68 + 8 * (byte)module), ZalriViaEepromUse.NextAddress);
             }
             catch (SensorChainException)
             {
@@ -263,7 +263,7 @@ namespace ZalriVia
                     // before streaming starts, so that the switch does not run while the
                     // coordinator is listening.
                     Listen = false;
-                    Modules[module].TemporaryUseAddress(0x68, ZalriViaEepromUse.ThisModule);
+                    Modules[module].TemporaryUseAddress(0x68, ZalriViaEepromUse.ThisAddress);
                     Listen = true;
                     AutoStream(module);
                     Thread.Sleep(connectToSleep);
@@ -300,12 +300,12 @@ namespace ZalriVia
                 }
 
                 // Temporary Set Next Module Address = 0
-                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress(0x18, ZalriViaEepromUse.ParkedModule);
+                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress(0x18, ZalriViaEepromUse.NextAddress);
 
                 // The encoded target address is written into the parked-module slot set up above,
                 // then the coordinator goes back to regular use.
                 Modules[ZalriViaModule.Coordinator].Eeprom[ZalriViaEepromAddress.NextAddress] = moduleAddress;
-                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress(0x08, ZalriViaEepromUse.Regular);
+                Modules[ZalriViaModule.Coordinator].TemporaryUseAddress(0x08, ZalriViaEepromUse.NextAddress);
 
 
                 for (int tryCount = 0; tryCount < connectToRetry; tryCount++)
@@ -315,7 +315,7 @@ namespace ZalriVia
                     Listen = false;
                     // The target module is told to treat the parked address 0x18 as its own before
                     // streaming is tested.
-                    Modules[module].TemporaryUseAddress(0x18, ZalriViaEepromUse.ThisModule);
+                    Modules[module].TemporaryUseAddress(0x18, ZalriViaEepromUse.ThisAddress);
                     Listen = true;
                     AutoStream(module);
                     Thread.Sleep(connectToSleep);
@@ -474,7 +474,7 @@ namespace ZalriVia
                 {
                     // A module raises LaserHit on every pass for as long as its laser register is
                     // not None; the loop has no pause and does not detect edges.
-                    for (ZalriViaModule iModule = ZalriViaModule.Boom; iModule <= ZalriViaModule.Sensor5; iModule++)
+                    for (ZalriViaModule iModule = ZalriViaModule.Boom; iModule <= ZalriViaModule.Tilt; iModule++)
                         if (Modules[iModule].LaserSensorModeEnabled && Modules[iModule].Laser != ZalriViaLaser.None) LaserHit(this, new LaserArgs(iModule, Modules[iModule].Laser));
                 }
             }
@@ -496,7 +496,7 @@ namespace ZalriVia
         {
             // The length must be set through the overload with a chainLength argument first. With
             // the default of 0 the result holds only the coordinator status and no sensors.
-            ushort[] register = Coordinator.GetCachedRegister(ZalriViaModule.Boom, ZalriViaRegisterSequence.AccelerometerAndMonitoring, getAllAccelerometerBatteryTemperatureRegistersChainLength);
+            ushort[] register = Coordinator.GetCachedRegister(ZalriViaModule.Boom, ZalriViaRegisterSequence.AccelerometerBatteryTemperature, getAllAccelerometerBatteryTemperatureRegistersChainLength);
             ArrayList sensorBatteryTemperatureRegisters = new ArrayList();
             ZalriViaAccelerometerBatteryTemperatureRegisters tmp;
 
