@@ -1,0 +1,37 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZalriVia.Tests
+{
+    public class WaitTests
+    {
+        [Fact]
+        public void CountdownClosesWithOk()
+        {
+            Assert.Equal(DialogResult.OK, new Wait("Counting down...", 1.0).DialogResult);
+        }
+
+        [Fact]
+        public void WorkerRunsToTheEndWithItsArgument()
+        {
+            int reached = 0;
+            new Wait("Working...", new Bitmap(16, 16), (sender, e) =>
+            {
+                for (int i = 0; i < 50; i++)
+                    ((BackgroundWorker)sender).ReportProgress(i * 2, "step " + i);
+                reached = (int)e.Argument;
+            }, 42);
+            Assert.Equal(42, reached);
+        }
+
+        [Theory]
+        [InlineData(true, DialogResult.Yes)]
+        [InlineData(false, DialogResult.No)]
+        public void BooleanWorkerGivesYesOrNo(bool result, DialogResult expected)
+        {
+            Assert.Equal(expected, new Wait("Deciding...", null, (sender, e) => e.Result = result).DialogResult);
+        }
+    }
+}
