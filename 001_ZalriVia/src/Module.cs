@@ -269,7 +269,8 @@ namespace ZalriVia
                 tmp.accelerometer = new ushort[3] { register[3], register[4], register[5] };
                 tmp.batteryVoltage = register[6];
                 tmp.temperature = register[7];
-                // Register words 8 and 10-12 are not mapped into the result.
+                // Register words 10-12 are not mapped into the result.
+                tmp.laser = register[8];
                 tmp.radioLinkQuality = register[9];
                 tmp.internalControl = register[13];
                 tmp.system = register[14];

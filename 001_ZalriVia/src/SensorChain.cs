@@ -190,9 +190,8 @@ namespace ZalriVia
 
         public byte Length
         {
-            // Takes every bit from 9 up, so the two top flag bits (0x4000, 0x8000) are included in
-            // the result as well as the length field.
-            get { return (byte)(((ushort)(Modules[ZalriViaModule.Coordinator].SystemRegister)) >> 9); }
+            // The length field alone, bits 9-12, without the laser and priority flags above it.
+            get { return (byte)DecodeChainLength(Modules[ZalriViaModule.Coordinator].SystemRegister); }
         }
 
         public bool PacketLoss
