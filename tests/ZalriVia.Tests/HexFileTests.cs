@@ -82,20 +82,11 @@ namespace ZalriVia.Tests
 
     public class FirmwareTests
     {
-        static string Record(ushort address, byte fill, int count = 16)
-        {
-            string line = count.ToString("X2") + address.ToString("X4") + "00" + new string(' ', count).Replace(" ", fill.ToString("X2"));
-            int sum = 0;
-            for (int i = 0; i < line.Length; i += 2)
-                sum += System.Convert.ToByte(line.Substring(i, 2), 16);
-            return ":" + line + ((byte)-sum).ToString("X2");
-        }
-
         [Fact]
         public void DataIsGroupedInPaddedPagesAndTrimmedAtTheBootloader()
         {
             Firmware firmware = new Firmware(new IntelHex(Files.Temp(
-                Record(0x0000, 0x11), Record(0x0030, 0x22), Record(0x0100, 0x33), Record(0x7000, 0x44), ":00000001FF")));
+                Files.Record(0x0000, 0x11), Files.Record(0x0030, 0x22), Files.Record(0x0100, 0x33), Files.Record(0x7000, 0x44), ":00000001FF")));
             Assert.Equal(3, firmware.Count);
             byte[] first = firmware[0].Code;
             Assert.Equal(128, first.Length);
@@ -113,9 +104,9 @@ namespace ZalriVia.Tests
         public void OverlappingRecordsAreRejected()
         {
             Assert.Equal("Overlapping pages", Assert.Throws<HexFileException>(() => new Firmware(new IntelHex(Files.Temp(
-                Record(0x0010, 0x11), Record(0x0008, 0x22), ":00000001FF")))).Message);
+                Files.Record(0x0010, 0x11), Files.Record(0x0008, 0x22), ":00000001FF")))).Message);
             Assert.Equal("1: Overlapping pages", Assert.Throws<HexFileException>(() => new Firmware(new IntelHex(Files.Temp(
-                Record(0x0000, 0x11, 0x90), ":00000001FF")))).Message);
+                Files.Record(0x0000, 0x11, 0x90), ":00000001FF")))).Message);
         }
 
         [Theory]
