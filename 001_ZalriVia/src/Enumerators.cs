@@ -117,9 +117,14 @@ namespace ZalriVia
 		Sensor,
 	}
 
+	/// <summary>
+	/// None is no module (Move Sensor's "Search" and "Current"); Coordinator, declared after it,
+	/// keeps the name of value 0.
+	/// </summary>
 	public enum ZalriViaModule : byte
 	{
-		Coordinator,
+		None = 0,
+		Coordinator = 0,
 		Boom,
 		[@Description("Pitch, Roll & Compass")] PitchRollCompass,
 		[@Description("Articulated Boom")] ArticulatedBoom,
