@@ -92,9 +92,10 @@ namespace ZalriVia
 					stk500.StartInfo.Arguments += " -c" + portName;
 
 				stk500.Start();
-				// Reading the output to the end waits for the process to finish before ExitCode is
-				// read.
+				// The output is read to the end first, then the process is waited for, so that
+				// ExitCode can be read.
 				Log = stk500.StandardOutput.ReadToEnd();
+				stk500.WaitForExit();
 
 				if (stk500.ExitCode != 0)
 					throw new Stk500Exception(log);
@@ -222,6 +223,7 @@ namespace ZalriVia
 				}
 
 				Log = stk500.StandardOutput.ReadToEnd();
+				stk500.WaitForExit();
 
 				if (stk500.ExitCode != 0)
 					throw new Stk500Exception(log);
