@@ -82,7 +82,7 @@ namespace ZalriVia
             try
             {
                 // True only for "1". A DWord 1 stored by Write(object) reads back as "1".
-                return Registry.GetValue(_KeyName, valueName, defaultValue.ToString()).ToString() == "1";
+                return Registry.GetValue(_KeyName, valueName, defaultValue ? "1" : "0").ToString() == "1";
             }
             catch
             {

@@ -79,6 +79,7 @@ namespace ZalriVia.Tests
                 Assert.Equal(300, RegistryInterface.ReadUshort("Word", 1));
                 Assert.Equal(44, RegistryInterface.ReadByte("Word", 44)); // out of range: the default
                 Assert.True(RegistryInterface.ReadBoolean("Flag", false));
+                Assert.True(RegistryInterface.ReadBoolean("Missing", true));
                 Assert.Equal(3.5, RegistryInterface.ReadDouble("Comma", 0));
                 Assert.Equal(2.25, RegistryInterface.ReadDouble("Point", 0));
                 Assert.Equal(1.5, RegistryInterface.ReadDouble("Text", 1.5));
