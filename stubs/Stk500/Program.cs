@@ -32,7 +32,7 @@ namespace ZalriVia.Stubs
             }
             catch (Exception e)
             {
-                Console.WriteLine(e is IOException || e is FormatException || e is ArgumentException || e is InvalidOperationException ? e.Message : e.ToString());
+                Console.WriteLine(e.Message);
                 return 1;
             }
         }
