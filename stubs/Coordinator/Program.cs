@@ -317,7 +317,7 @@ namespace ZalriVia.Stubs
                 case ZalriViaRegisterSequence.AccelerometerBatteryTemperature:
                     int length = coordinator.Registers[SystemRegister] >> 9 & 0x0F;
                     return Enumerable.Range(1, length)
-                        .SelectMany(m => Reach(m) == null ? new ushort[5] : Reach(m).Registers.Skip(AccelerometerX).Take(5))
+                        .SelectMany(m => (Reach(m) ?? new Node()).Registers.Skip(AccelerometerX).Take(5))
                         .Concat(new[] { coordinator.Registers[SystemRegister] });
                 default:
                     return new[] { node.Registers[register] };
