@@ -11,6 +11,7 @@ namespace ZalriVia
         public readonly string Message;
 
         public HexFileException(string message)
+            : base(message)
         {
             Message = message;
         }

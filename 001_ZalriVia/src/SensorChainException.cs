@@ -7,9 +7,9 @@ namespace ZalriVia
         public readonly string Message;
         /// Constructs an exception object.
         public SensorChainException(string message)
+            : base(message)
         {
-            // This field hides Exception.Message, so catch blocks must read it through
-            // SensorChainException.
+            // This field hides Exception.Message, which holds the same text.
             Message = message;
         }
     }

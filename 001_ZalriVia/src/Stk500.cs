@@ -8,14 +8,14 @@ using System.Reflection;
 namespace ZalriVia
 {
 	/// <summary>
-	/// This Message field hides Exception.Message, so the text is read only through a
-	/// Stk500Exception reference.
+	/// This Message field hides Exception.Message, which holds the same text.
 	/// </summary>
 	public class Stk500Exception : Exception
 	{
 		public string Message = "Unknown error with STK500";
 
 		public Stk500Exception(string message)
+			: base(message)
 		{
 			Message = message;
 		}

@@ -7,9 +7,9 @@ namespace ZalriVia
         public readonly string Message;
         /// Constructs an exception object.
         public ZalriViaException(string message)
+            : base(message)
         {
-            // This field hides Exception.Message. The base Message keeps its default text, so
-            // callers must read the field through this type.
+            // This field hides Exception.Message, which holds the same text.
             Message = message;
         }
     }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -34,7 +35,8 @@ namespace ZalriVia.Tests
         [InlineData(":1000200GFF1AA70FFFFFFFFFFFFFFFFFFFFFFFFF0D", "Error in file format")]
         public void LoadingABadImageFails(string line, string message)
         {
-            Assert.Equal(message, Assert.Throws<HexFileException>(() => new HexFile(Files.Temp(line, ":00000001FF"))).Message);
+            Exception error = Assert.Throws<HexFileException>(() => new HexFile(Files.Temp(line, ":00000001FF")));
+            Assert.Equal(message, error.Message);
         }
 
         [Fact]
