@@ -61,6 +61,8 @@ namespace ZalriVia
         public Eeprom(string filename)
         {
             hexFile = new HexFile(filename);
+            // The image already holds its original serial number, which a new own address keeps.
+            writeOriginalSerialNumber = false;
             // Only the sensor number is cached. Every other property reads the image on each
             // access.
             sensorNumber = (Byte)hexFile.Read(ZalriViaEepromAddress.SensorNumber, 1);
@@ -97,8 +99,8 @@ namespace ZalriVia
                 hexFile.Write(ZalriViaEepromAddress.ThisAddressBackup2, encodedAddress);
                 if (writeOriginalSerialNumber)
                 {
-                    // writeOriginalSerialNumber is never cleared, so every write of ThisAddress
-                    // also overwrites the original serial number slots.
+                    // An image built here takes its own address as its original serial number
+                    // too; an image loaded from file keeps the one it holds.
                     hexFile.Write(ZalriViaEepromAddress.OriginalSerialNumber, encodedAddress);
                     hexFile.Write(ZalriViaEepromAddress.OriginalSerialNumberBackup1, encodedAddress);
                     hexFile.Write(ZalriViaEepromAddress.OriginalSerialNumberBackup2, encodedAddress);

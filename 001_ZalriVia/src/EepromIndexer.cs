@@ -36,6 +36,14 @@ namespace ZalriVia
 					case ZalriViaEepromAddress.PreviousAddress:
 					case ZalriViaEepromAddress.PanAddress:
 					case ZalriViaEepromAddress.OriginalSerialNumber:
+					case ZalriViaEepromAddress.ThisAddressBackup1:
+					case ZalriViaEepromAddress.ThisAddressBackup2:
+					case ZalriViaEepromAddress.NextAddressBackup1:
+					case ZalriViaEepromAddress.NextAddressBackup2:
+					case ZalriViaEepromAddress.PreviousAddressBackup1:
+					case ZalriViaEepromAddress.PreviousAddressBackup2:
+					case ZalriViaEepromAddress.OriginalSerialNumberBackup1:
+					case ZalriViaEepromAddress.OriginalSerialNumberBackup2:
 						size = sizeof(ulong); // 8 bytes
 						break;
 					case ZalriViaEepromAddress.SyncWord:

@@ -49,6 +49,11 @@ namespace ZalriVia.Tests
             Assert.Equal(raw.Read(ZalriViaEepromAddress.ThisAddress, 8), raw.Read(ZalriViaEepromAddress.OriginalSerialNumberBackup1, 8));
             Assert.Equal(SensorChain.EncodeAddress(22222222, ZalriViaModule.Bucket), raw.Read(ZalriViaEepromAddress.NextAddressBackup1, 8));
             Assert.Equal(SensorChain.EncodeAddress(33333333, ZalriViaModule.PitchRollCompass), raw.Read(ZalriViaEepromAddress.PreviousAddress, 8));
+
+            // A loaded image that gets a new own address keeps its original serial number.
+            image.ThisAddress = 87654321;
+            image.Save(path);
+            Assert.Equal(SensorChain.EncodeAddress(Serial, ZalriViaModule.Arm), new HexFile(path).Read(ZalriViaEepromAddress.OriginalSerialNumberBackup2, 8));
         }
 
         [Fact]

@@ -202,6 +202,7 @@ namespace ZalriVia.Tests
                 ulong next = EncodeAddress(22222222, ZalriViaModule.PitchRollCompass);
                 boom.Eeprom[ZalriViaEepromAddress.NextAddressBackup2] = next;
                 Assert.Equal(next, (ulong)boom.Eeprom[ZalriViaEepromAddress.NextAddress]);
+                Assert.Equal(next, (ulong)boom.Eeprom[ZalriViaEepromAddress.NextAddressBackup1]);
                 Assert.Equal(ZalriViaSelfCheckResults.ThisAddress, boom.SelfCheck(ZalriViaSelfCheck.AddressConsistency));
 
                 boom.Eeprom[(ZalriViaEepromAddress)0x49] = (byte)0x12; // one byte of the first backup
