@@ -95,6 +95,7 @@ namespace ZalriVia
                     hexLine = hexfile[lineCounter];
                 } while (hexLine.Address + hexLine.ByteCount <= pageStartAddress + PAGE_SIZE); // Do while next Address line is smaller or equal than the highAddressLimit
                 // We should now have pageData and pageStartAddress to store as a page in firmware (array)
+                if (pageData.Count == 0) continue; // Records without data make no page
                 // Do the last padding, a page is always PAGE_SIZE in length
                 pageData.AddRange(new byte[PAGE_SIZE - pageData.Count]);
                 firmware.Add(new FirmwarePage(pageStartAddress, (byte[])pageData.ToArray(typeof(byte))));
@@ -117,7 +118,7 @@ namespace ZalriVia
         {
             // Remove the bootloader area in order to avoid writing to it, important if you need to 
             // restore a working bootloader afterwards. We assume that the bootloader is below the firmware. 
-            for (byte p = (byte)(firmware.Count - 1); p > 0; p--)
+            for (int p = firmware.Count - 1; p >= 0; p--)
                 if (((FirmwarePage)firmware[p]).Address >= bootloaderAddress) // >= because the last page will most certainly start below it but end up after it
                     firmware.RemoveAt(p);
         }

@@ -100,6 +100,18 @@ namespace ZalriVia.Tests
 
             firmware.Trim(0x7000);
             Assert.Equal(2, firmware.Count);
+
+            firmware = new Firmware(new IntelHex(Files.Temp(Files.Record(0x7000, 0x44), Files.Record(0x7080, 0x55), ":00000001FF")));
+            firmware.Trim(0x7000);
+            Assert.Equal(0, firmware.Count);
+        }
+
+        [Fact]
+        public void RecordsWithoutDataMakeNoPage()
+        {
+            Firmware firmware = new Firmware(new IntelHex(Files.Temp(":020000020000FC", Files.Record(0x0080, 0x11), ":00000001FF")));
+            Assert.Equal(1, firmware.Count);
+            Assert.Equal(0x0080, firmware[0].Address);
         }
 
         [Fact]
