@@ -332,17 +332,17 @@ namespace ZalriVia
 
             ushort tries;
             ushort n = 0;
-            do
+            while (n < rom.Count)
             {
                 worker.ReportProgress(100 * n / rom.Count);
                 FirmwarePage page = rom[n];
                 n++;
 
-                // Each page is tried up to 16 times. The loop goes on to the next page even if
-                // every attempt failed.
+                // Each page is tried up to 16 times; a page that fails them all ends the write.
                 for (tries = 0; tries < 16; tries++)
                     if (chain.Coordinator.FlashPage(module, page.Address, page.Code)) break;
-            } while (n < rom.Count);
+                if (tries == 16) throw new ZalriViaException("Could not write the firmware page at 0x" + page.Address.ToString("X4") + ".");
+            }
         }
 
         public void WriteFlash(string filename)

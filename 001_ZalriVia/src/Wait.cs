@@ -10,6 +10,7 @@ namespace ZalriVia
     {
         System.ComponentModel.BackgroundWorker bw;
         DateTime start;
+        Exception error;
 
         private Wait()
         {
@@ -17,7 +18,8 @@ namespace ZalriVia
 
         /// <summary>
         /// Starts the worker on a background thread and blocks in ShowDialog until the dialog
-        /// closes. The worker reports progress in percent, from 0 to 100.
+        /// closes. The worker reports progress in percent, from 0 to 100. An exception of the worker
+        /// is thrown to the caller.
         /// </summary>
         public Wait(string text, System.Drawing.Bitmap icon, DoWork worker, object parameter)
         {
@@ -41,6 +43,7 @@ namespace ZalriVia
             start = System.DateTime.Now;
             bw.RunWorkerAsync(parameter);
             this.ShowDialog();
+            if (error != null) throw error;
         }
 
         /// <summary>
@@ -78,13 +81,16 @@ namespace ZalriVia
             bw.WorkerSupportsCancellation = true;
             bw.RunWorkerAsync();
             this.ShowDialog();
+            if (error != null) throw error;
         }
 
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             // The worker must set e.Result to a bool, or the unboxing throws. Yes or No reports
-            // its value.
-            DialogResult = (bool)e.Result ? System.Windows.Forms.DialogResult.Yes : System.Windows.Forms.DialogResult.No;
+            // its value; a worker that failed or was cancelled has no result.
+            error = e.Error;
+            if (error == null && !e.Cancelled)
+                DialogResult = (bool)e.Result ? System.Windows.Forms.DialogResult.Yes : System.Windows.Forms.DialogResult.No;
             Close();
         }
         
@@ -106,6 +112,7 @@ namespace ZalriVia
 
         private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            error = e.Error;
             Close();
         }
 
@@ -139,13 +146,15 @@ namespace ZalriVia
         }
 
         /// <summary>
-        /// Any close asks the worker to stop. A close without a result set reports Cancel, which
-        /// callers test for.
+        /// Any close asks the worker to stop and ends the countdown. A close without a result set
+        /// reports Cancel, which callers test for.
         /// </summary>
         private void Wait_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (bw != null)
                 bw.CancelAsync();
+            if (timer1 != null)
+                timer1.Stop();
             if (DialogResult == DialogResult.None)
                 DialogResult = DialogResult.Cancel;
         }

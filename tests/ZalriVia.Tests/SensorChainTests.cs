@@ -241,6 +241,9 @@ namespace ZalriVia.Tests
                     boom.EnterFlashMode();
                     boom.WriteFlash(firmware);
                     standIn.WaitFor("Boom 11111111: flash page 0x0040, 64 bytes");
+                    // A page that starts in the middle of a flash page is refused every time.
+                    System.Exception refused = Assert.Throws<ZalriViaException>(() => boom.WriteFlash(Files.Temp(Files.Record(0x0040, 0x55), ":00000001FF")));
+                    Assert.Equal("Could not write the firmware page at 0x0040.", refused.Message);
                     Assert.True(boom.Reset());
                     standIn.WaitFor("Boom 11111111: reset (Main)");
                 }

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -10,7 +11,11 @@ namespace ZalriVia.Tests
         [Fact]
         public void CountdownClosesWithOk()
         {
-            Assert.Equal(DialogResult.OK, new Wait("Counting down...", 1.0).DialogResult);
+            Wait wait = new Wait("Counting down...", 1.0);
+            Assert.Equal(DialogResult.OK, wait.DialogResult);
+
+            // Once closed, the countdown stops.
+            Assert.False(((Timer)typeof(Wait).GetField("timer1", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(wait)).Enabled);
         }
 
         [Fact]
@@ -32,6 +37,13 @@ namespace ZalriVia.Tests
         public void BooleanWorkerGivesYesOrNo(bool result, DialogResult expected)
         {
             Assert.Equal(expected, new Wait("Deciding...", null, (sender, e) => e.Result = result).DialogResult);
+        }
+
+        [Fact]
+        public void AFailingWorkerThrowsToTheCaller()
+        {
+            Assert.Equal("broken", Assert.Throws<System.InvalidOperationException>(() =>
+                new Wait("Deciding...", null, (sender, e) => { throw new System.InvalidOperationException("broken"); })).Message);
         }
     }
 }
