@@ -34,7 +34,7 @@ namespace ZalriVia
 
 		/// <summary>
 		/// Reads LogStk500 from HKLM, where only "1" enables logging, then writes it back as a
-		/// DWord so the value exists to edit. Writing under HKLM can throw.
+		/// DWord so the value exists to edit. Without write access to HKLM the value is not written.
 		/// </summary>
 		static Stk500()
 		{
@@ -49,7 +49,11 @@ namespace ZalriVia
 			}
 			catch { }
 
-			Registry.SetValue(keyName, valueName, logStk500, RegistryValueKind.DWord);
+			try
+			{
+				Registry.SetValue(keyName, valueName, logStk500, RegistryValueKind.DWord);
+			}
+			catch { }
 		}
 
 		private void WriteLog()
@@ -81,24 +85,26 @@ namespace ZalriVia
 		{
 			try
 			{
-				System.Diagnostics.Process stk500 = new System.Diagnostics.Process();
-				stk500.StartInfo.FileName = "stk500.exe";
-				stk500.StartInfo.CreateNoWindow = true;
-				stk500.StartInfo.UseShellExecute = false;
-				stk500.StartInfo.RedirectStandardOutput = true;
-				stk500.StartInfo.Arguments = "-d" + deviceName + " " + arguments;
+				using (System.Diagnostics.Process stk500 = new System.Diagnostics.Process())
+				{
+					stk500.StartInfo.FileName = "stk500.exe";
+					stk500.StartInfo.CreateNoWindow = true;
+					stk500.StartInfo.UseShellExecute = false;
+					stk500.StartInfo.RedirectStandardOutput = true;
+					stk500.StartInfo.Arguments = "-d" + deviceName + " " + arguments;
 
-				if (portName != null)
-					stk500.StartInfo.Arguments += " -c" + portName;
+					if (portName != null)
+						stk500.StartInfo.Arguments += " -c" + portName;
 
-				stk500.Start();
-				// The output is read to the end first, then the process is waited for, so that
-				// ExitCode can be read.
-				Log = stk500.StandardOutput.ReadToEnd();
-				stk500.WaitForExit();
+					stk500.Start();
+					// The output is read to the end first, then the process is waited for, so that
+					// ExitCode can be read.
+					Log = stk500.StandardOutput.ReadToEnd();
+					stk500.WaitForExit();
 
-				if (stk500.ExitCode != 0)
-					throw new Stk500Exception(log);
+					if (stk500.ExitCode != 0)
+						throw new Stk500Exception(log);
+				}
 			}
 			catch (System.ComponentModel.Win32Exception)
 			{
@@ -202,31 +208,33 @@ namespace ZalriVia
 
 			try
 			{
-				System.Diagnostics.Process stk500 = new System.Diagnostics.Process();
-				stk500.StartInfo.FileName = "stk500.exe";
-				stk500.StartInfo.CreateNoWindow = true;
-				stk500.StartInfo.UseShellExecute = false;
-				stk500.StartInfo.RedirectStandardOutput = true;
-				stk500.StartInfo.Arguments = "-d" + deviceName + " -if" + Quote(filename) + " -pf -vf";
-				if (portName != null)
-					stk500.StartInfo.Arguments += " -c" + portName;
-
-				stk500.Start();
-
-				// The countdown blocks while the programmer runs. A cancelled countdown kills the
-				// process.
-				Wait wait = new Wait("Writing firmware to flash memory...", estimate);
-				if (wait.DialogResult == DialogResult.Cancel)
+				using (System.Diagnostics.Process stk500 = new System.Diagnostics.Process())
 				{
-					stk500.Kill();
-					throw new Stk500Exception(DialogResult.Cancel.ToString());
+					stk500.StartInfo.FileName = "stk500.exe";
+					stk500.StartInfo.CreateNoWindow = true;
+					stk500.StartInfo.UseShellExecute = false;
+					stk500.StartInfo.RedirectStandardOutput = true;
+					stk500.StartInfo.Arguments = "-d" + deviceName + " -if" + Quote(filename) + " -pf -vf";
+					if (portName != null)
+						stk500.StartInfo.Arguments += " -c" + portName;
+
+					stk500.Start();
+
+					// The countdown blocks while the programmer runs. A cancelled countdown kills the
+					// process.
+					Wait wait = new Wait("Writing firmware to flash memory...", estimate);
+					if (wait.DialogResult == DialogResult.Cancel)
+					{
+						stk500.Kill();
+						throw new Stk500Exception(DialogResult.Cancel.ToString());
+					}
+
+					Log = stk500.StandardOutput.ReadToEnd();
+					stk500.WaitForExit();
+
+					if (stk500.ExitCode != 0)
+						throw new Stk500Exception(log);
 				}
-
-				Log = stk500.StandardOutput.ReadToEnd();
-				stk500.WaitForExit();
-
-				if (stk500.ExitCode != 0)
-					throw new Stk500Exception(log);
 			}
 			catch (System.ComponentModel.Win32Exception)
 			{
