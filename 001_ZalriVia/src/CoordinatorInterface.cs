@@ -66,7 +66,7 @@ namespace ZalriVia
                     }
                     else
                     {
-                        EnterFlashMode(ZalriViaModule.Coordinator); // Check for a coordinator in bootload mode
+                        if (!EnterFlashMode(ZalriViaModule.Coordinator)) throw new SensorChainException("No coordinator in bootload mode"); // Check for a coordinator in bootload mode
                     }
                 }
                 catch { serialPort.Close(); continue; }
@@ -224,9 +224,8 @@ namespace ZalriVia
 
                 if ((command[0] & 0x0F) == 10) // Write page instruction
                 {
-                    // A reply that is not exactly the expected size is resent. The extra bytes
-                    // stay in the input buffer.
-                    if (serialPort.BytesToRead != expectedResponseLength) continue;
+                    // A reply that is not exactly the expected size is dropped and the page resent.
+                    if (serialPort.BytesToRead != expectedResponseLength) { serialPort.DiscardInBuffer(); continue; }
                     byte[] response = new byte[serialPort.BytesToRead];
                     serialPort.Read(response, 0, serialPort.BytesToRead);
                     // For a coordinator page, the checked frame is the 4 bytes after the echoed

@@ -104,6 +104,7 @@ namespace ZalriVia
                     attemptedPortNames.Add(rk.GetValue(portName));
                 }
             }
+            rk.Close();
 
             for (int i = 0; i < attemptedPortNames.Count; i++)
             {
@@ -138,7 +139,7 @@ namespace ZalriVia
             : this("")
         { }  
         public ModuleList Modules = new ModuleList();
-        private bool stop=false;
+        private volatile bool stop=false;
         private byte getAllAccelerometerBatteryTemperatureRegistersChainLength = 0;
         
         public SensorChain(string portName)
@@ -384,6 +385,7 @@ namespace ZalriVia
                 arguments = tmp;
 
                 results = new ZalriViaSensorSearchResults();
+                results.Cancelled = true; // until the search has ended
             }
 
             public ZalriViaSensorSearchArguments GetArgument()
@@ -424,12 +426,12 @@ namespace ZalriVia
             iteration = 0;
 
             // The test is >= on a byte, so a LastChannel of 0 never ends the loop, because
-            // decrementing wraps back to 255.
-            for (rfChannel = arg.GetArgument().FirstChannel; (byte)rfChannel >= (byte)arg.GetArgument().LastChannel; rfChannel--)
+            // decrementing wraps back to 255. A cancelled search stops.
+            for (rfChannel = arg.GetArgument().FirstChannel; (byte)rfChannel >= (byte)arg.GetArgument().LastChannel && !bw.CancellationPending; rfChannel--)
             {
                 Modules[ZalriViaModule.Coordinator].TemporaryRfChannel(rfChannel);
 
-                for (module = ZalriViaModule.Boom; (byte)module <= 6; module++)
+                for (module = ZalriViaModule.Boom; (byte)module <= 6 && !bw.CancellationPending; module++)
                 {
                     // The ampersand is doubled so that a Windows Forms label shows it instead of
                     // reading it as a mnemonic marker.
@@ -454,7 +456,7 @@ namespace ZalriVia
             }
 
             temp = new ZalriViaSensorSearchResults();
-            temp.Cancelled = false;
+            temp.Cancelled = bw.CancellationPending;
             temp.Found = false;
             arg.Results = temp;
         }
@@ -469,12 +471,13 @@ namespace ZalriVia
                     stop = false;
                     break;
                 }
-                if (LaserHit != null)
+                LaserHitHandler laserHit = LaserHit;
+                if (laserHit != null)
                 {
                     // A module raises LaserHit on every pass for as long as its laser register is
                     // not None; the loop has no pause and does not detect edges.
                     for (ZalriViaModule iModule = ZalriViaModule.Boom; iModule <= ZalriViaModule.Tilt; iModule++)
-                        if (Modules[iModule].LaserSensorModeEnabled && Modules[iModule].Laser != ZalriViaLaser.None) LaserHit(this, new LaserArgs(iModule, Modules[iModule].Laser));
+                        if (Modules[iModule].LaserSensorModeEnabled && Modules[iModule].Laser != ZalriViaLaser.None) laserHit(this, new LaserArgs(iModule, Modules[iModule].Laser));
                 }
             }
         }
