@@ -103,13 +103,21 @@ namespace ZalriVia
         private void buttonStart_Click(object sender, EventArgs e)
         {
             string text = "Connecting to an independent sensor will break a working sensor chain if already configured in the coordinator being used.\n\nDo you want to continue?";
+            UInt64 serialNumber;
+
+            // Enter presses Start without leaving the text box, so Leave has not checked the entry.
+            if (!UInt64.TryParse(this.textBoxSensor.Text, out serialNumber))
+            {
+                textBoxSensor_Leave(sender, e);
+                return;
+            }
 
             if (MessageBox.Show(text, Application.ProductName, MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) != DialogResult.OK)
                 return;
 
             ProgramParameters programParameters = new ProgramParameters();
 
-            programParameters.serialNumber = Convert.ToUInt64(this.textBoxSensor.Text);
+            programParameters.serialNumber = serialNumber;
 
             // The control index is cast to ZalriViaModule, so the Controls.Add order in
             // InitializeComponent must match the enum values; reordering the buttons changes the
@@ -549,6 +557,11 @@ namespace ZalriVia
         #region Tests
 
         /// <summary>
+        /// Held while the program runs, so that the mutex is not collected and released.
+        /// </summary>
+        private static Mutex instance;
+
+        /// <summary>
         /// Ensures that only one instance of this application can run at any time.
         /// </summary>
         internal static bool OnlyInstance()
@@ -556,7 +569,7 @@ namespace ZalriVia
             bool createdNew;
 
             // "Local\\" limits the check to the current user session.
-            new Mutex(false, "Local\\" + Application.ProductName, out createdNew);
+            instance = new Mutex(false, "Local\\" + Application.ProductName, out createdNew);
 
             return createdNew;
         }

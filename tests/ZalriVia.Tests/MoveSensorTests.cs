@@ -79,6 +79,8 @@ namespace ZalriVia.Tests
                 find("textBoxSensor").Text = "12ab";
                 leaveSerialNumber();
                 Assert.Equal(new[] { "This is not a valid serial number!" }, answerer.Messages);
+                ((Button)find("buttonStart")).PerformClick(); // Enter, without leaving the text box
+                Assert.Equal(new[] { "This is not a valid serial number!", "This is not a valid serial number!" }, answerer.Messages);
                 find("textBoxSensor").Text = "1234";
                 leaveSerialNumber();
                 Assert.Equal("00001234", find("textBoxSensor").Text);
@@ -89,10 +91,13 @@ namespace ZalriVia.Tests
                 ((ComboBox)find("comboBoxNewChannel")).SelectedIndex = 5;
                 ((Button)find("buttonStart")).PerformClick();
 
-                Assert.Equal(2, answerer.Messages.Count); // the confirmation
+                Assert.Equal(3, answerer.Messages.Count); // the confirmation
                 Assert.Equal("The sensor has moved.", answerer.Steps.Last());
                 standIn.WaitFor("Arm 00001234: reset (Main), now Bucket 00001234 on Channel 5");
                 Assert.EndsWith(", 00001234, Arm (Channel 3) => Bucket (Channel 5), Moved", File.ReadAllLines("ZalriVia Move Sensor.log").Last());
+
+                // Start collected garbage; the program still holds its single-instance mutex.
+                Assert.False((bool)typeof(FormMain).Assembly.GetType("ZalriVia.StartupTests").GetMethod("OnlyInstance", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null));
             }
         }
 
