@@ -43,21 +43,19 @@ namespace ZalriVia
         /// Sets default values that do not require writing new values to the module after a factory reset.
         public Eeprom(ZalriViaModule sensorNumber)
         {
-            // The image size is given as 0x40, yet other properties address offsets up to 0x25F.
-            // HexFile decides what happens at those offsets.
-            hexFile = new HexFile(0x40); // Create an 64-byte buffer pretending to be an EEPROM of a sensor module
+            hexFile = new HexFile(HexWidth.EepromLines); // Create a 1024-byte buffer pretending to be an EEPROM of a sensor module
             this.sensorNumber = (Byte)sensorNumber;
             // Module 0 is typed 0 and every other module is typed 1.
             ModuleType = (byte)sensorNumber == 0 ? (byte)0 : (byte)1;
             PanAddress = 0;
-            RfChannel = 26;
+            RfChannel = (byte)ZalriViaRfChannel.Channel1;
             SyncWord = 0xA70F;
             FirmwareVersion = 0;
             CcaRegistry = 0x7F;
             TransmitInterval = 140; // ms
         }
 
-        /// Constructor for reading an eeprom image from a HEX89005 file.
+        /// Constructor for reading an eeprom image from an Intel HEX file.
         public Eeprom(string filename)
         {
             hexFile = new HexFile(filename);
@@ -73,7 +71,7 @@ namespace ZalriVia
         {
             // The sensor number stays 0 here, so addresses written through this instance are
             // tagged as module 0.
-            hexFile = new HexFile(0x40);
+            hexFile = new HexFile(HexWidth.EepromLines);
         }
 
         /// Gets a ZalriViaModule object representation of the sensornumber stored in an eeprom image.
@@ -265,7 +263,7 @@ namespace ZalriVia
             {
                 UInt64[] macAddresses = new UInt64[7];
                 for (int i = 0; i < 7; i++)
-                    macAddresses[i] = decodeAddress((UInt64)hexFile.Read((ZalriViaEepromAddress)(0x68 + 8 * i), 8));
+                    macAddresses[i] = decodeAddress((UInt64)hexFile.Read(ZalriViaEepromAddress.ChainAddresses + (ushort)(8 * i), 8));
                 return macAddresses;
             }
             set
@@ -278,7 +276,7 @@ namespace ZalriVia
                     {
                         // The tag is the slot index, so a slot keeps its tag when read back.
                         UInt64 encodedAddress = encodeAddress(value[i], i); // Encode address and tag source
-                        hexFile.Write((ZalriViaEepromAddress)(0x68 + 8 * i), encodedAddress); // Write to the right location
+                        hexFile.Write(ZalriViaEepromAddress.ChainAddresses + (ushort)(8 * i), encodedAddress); // Write to the right location
                     }
                 } // Backups are saved by SensorChain object
             }
@@ -305,7 +303,7 @@ namespace ZalriVia
             {
                 byte[] coeff = new byte[8];
                 for (int i = 0; i < 8; i++)
-                    coeff[i] = (byte)hexFile.Read((ZalriViaEepromAddress)(0x100 + i), 1);
+                    coeff[i] = (byte)hexFile.Read(ZalriViaEepromAddress.FilterCoefficients + (ushort)i, 1);
                 return coeff;
             }
             set
@@ -313,7 +311,7 @@ namespace ZalriVia
                 // Exactly 8 coefficients are written. A shorter array throws partway through,
                 // leaving earlier bytes already written.
                 for (int i = 0; i < 8; i++)
-                    hexFile.Write((ZalriViaEepromAddress)(0x100 + i), value[i]);
+                    hexFile.Write(ZalriViaEepromAddress.FilterCoefficients + (ushort)i, value[i]);
             }
         }
 
@@ -325,14 +323,14 @@ namespace ZalriVia
             {
                 UInt16[] frequencies = new UInt16[4];
                 for (int i = 0; i < 4; i++)
-                    frequencies[i] = (UInt16)hexFile.Read((ZalriViaEepromAddress)(0x110 + 2 * i), 2);
+                    frequencies[i] = (UInt16)hexFile.Read(ZalriViaEepromAddress.UpdateFrequencies + (ushort)(2 * i), 2);
                 return frequencies;
             }
             set
             {
                 // Expects at least four values. Each frequency takes 2 bytes starting at 0x110.
                 for (int i = 0; i < 4; i++)
-                    hexFile.Write((ZalriViaEepromAddress)(0x110 + 2 * i), value[i]);
+                    hexFile.Write(ZalriViaEepromAddress.UpdateFrequencies + (ushort)(2 * i), value[i]);
             }
         }
 
@@ -350,7 +348,7 @@ namespace ZalriVia
             {
                 UInt16[] calibrationData = new UInt16[calibrationArrayLength];
                 for (int i = 0; i < calibrationArrayLength; i++)
-                    calibrationData[i] = (UInt16)hexFile.Read((ZalriViaEepromAddress)(0x200 + 2 * i), 2);
+                    calibrationData[i] = (UInt16)hexFile.Read(ZalriViaEepromAddress.AccelerometerCalibrationData + (ushort)(2 * i), 2);
                 return calibrationData;
             }
             set
@@ -359,7 +357,7 @@ namespace ZalriVia
                 // so the last one sits at 0x22E.
                 if (value.Length < calibrationArrayLength) throw new ZalriViaException("To short calibration array");
                 for (int i = 0; i < calibrationArrayLength; i++)
-                    hexFile.Write((ZalriViaEepromAddress)(0x200 + 2 * i), value[i]);
+                    hexFile.Write(ZalriViaEepromAddress.AccelerometerCalibrationData + (ushort)(2 * i), value[i]);
             }
         }
 
@@ -370,7 +368,7 @@ namespace ZalriVia
             {
                 UInt16[] calibrationData = new UInt16[calibrationArrayLength];
                 for (int i = 0; i < calibrationArrayLength; i++)
-                    calibrationData[i] = (UInt16)hexFile.Read((ZalriViaEepromAddress)(0x230 + 2 * i), 2);
+                    calibrationData[i] = (UInt16)hexFile.Read(ZalriViaEepromAddress.CompassCalibrationData + (ushort)(2 * i), 2);
                 return calibrationData;
             }
             set
@@ -378,7 +376,7 @@ namespace ZalriVia
                 // Same layout as the accelerometer block, starting at 0x230 and ending at 0x25E.
                 if (value.Length < calibrationArrayLength) throw new ZalriViaException("To short calibration array");
                 for (int i = 0; i < calibrationArrayLength; i++)
-                    hexFile.Write((ZalriViaEepromAddress)(0x230 + 2 * i), value[i]);
+                    hexFile.Write(ZalriViaEepromAddress.CompassCalibrationData + (ushort)(2 * i), value[i]);
             }
         }
 

@@ -158,7 +158,7 @@ namespace ZalriVia
 						{
 							int size = ((byte[])value).Length;
 							for (byte i = 0; i < size; i++)
-								module.Write((ZalriViaEepromAddress)(ZalriViaEepromAddress.FilterCoefficients + i), ((byte[])value)[i]);
+								module.Write(ZalriViaEepromAddress.FilterCoefficients + i, ((byte[])value)[i]);
 						}
 						catch (InvalidCastException)
 						{

@@ -13,7 +13,7 @@ namespace ZalriVia
         /// </summary>
         public Firmware(IntelHex hexfile)
         {
-            uint currentSegmentAddress = 0; // Segment Address register, page 5 of HEX89005
+            uint currentSegmentAddress = 0; // Segment Address register, page 5 of the Intel HEX specification
             UInt16 lineNumber = 0; // Only for error handling
             HexLine hexLine;
             // 1st pass: PASS hex file read

@@ -22,7 +22,7 @@ namespace ZalriVia
     /// </summary>
     public static class HexWidth
     {
-        public const byte WordForWordRamWidth = 0x40;
+        public const byte EepromLines = 0x40;
     }
 
     public class HexFile

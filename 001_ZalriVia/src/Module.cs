@@ -282,7 +282,7 @@ namespace ZalriVia
         private void readEeprom(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             System.ComponentModel.BackgroundWorker worker = (System.ComponentModel.BackgroundWorker)sender;
-            HexFile data = new HexFile(HexWidth.WordForWordRamWidth);
+            HexFile data = new HexFile(HexWidth.EepromLines);
 
             for (ushort x = 0; x < eepromSize; x++)
             {

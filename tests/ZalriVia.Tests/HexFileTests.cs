@@ -9,7 +9,7 @@ namespace ZalriVia.Tests
         [Fact]
         public void BlankImageIsWrittenWithChecksumsAndReadBack()
         {
-            HexFile image = new HexFile(HexWidth.WordForWordRamWidth);
+            HexFile image = new HexFile(HexWidth.EepromLines);
             Assert.Equal(0xFF, image[0x3FF]);
 
             image.Write(ZalriViaEepromAddress.SyncWord, (ushort)0xA70F);

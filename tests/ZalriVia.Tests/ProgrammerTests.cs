@@ -47,7 +47,7 @@ namespace ZalriVia.Tests
             Assert.Equal(0xFF, stk500.LockBits);
             Assert.Equal(new byte[] { 0xFD, 0xD0, 0xFD }, stk500.FuseBits);
             stk500.ReadEeprom(read);
-            new HexFile(HexWidth.WordForWordRamWidth).Save(written);
+            new HexFile(HexWidth.EepromLines).Save(written);
             Assert.Equal(File.ReadAllLines(written), File.ReadAllLines(read));
         }
 
