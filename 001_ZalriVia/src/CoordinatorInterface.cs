@@ -48,7 +48,7 @@ namespace ZalriVia
         public CoordinatorInterface()
         {
             Listen = true;
-            string[] portNames = SensorChain.GetPortNames() as string[];
+            string[] portNames = SensorChain.GetPortNames();
             for (int p = 0; p < portNames.Length; p++)
             {
                 string portName = portNames[p];
@@ -145,26 +145,26 @@ namespace ZalriVia
             return Instruction(command, 0xFF);
         }
 
-        private byte[] Instruction(byte[] command, byte getGetAllAccelerometerBatteryTemperatureRegistersChainLength)
+        private byte[] Instruction(byte[] command, byte chainLength)
         {
             // Replies come in 4-byte frames. The length is chosen by opcode (low nibble) and
             // module (high nibble).
             byte expectedResponseLength = 4;
             switch (command[0] & 0x0F)
             {
-                case 3:
+                case (byte)ZalriViaCommand.GetCachedRegister:
                     switch (command[1])
                     {
-                        case 1: expectedResponseLength = 0x40; break;
-                        case 2:
-                        case 3: expectedResponseLength = 0x0C; break;
+                        case (byte)ZalriViaRegisterSequence.All: expectedResponseLength = 0x40; break;
+                        case (byte)ZalriViaRegisterSequence.Accelerometer:
+                        case (byte)ZalriViaRegisterSequence.Compass: expectedResponseLength = 0x0C; break;
                         // Each module contributes 18 bytes, and 4 bytes are added for the header
                         // frame. The sum is cast to byte, so more than 13 modules wraps. The
                         // default of 0xFF gives (255*18+4) & 0xFF, which is 0xF6.
-                        case 4: expectedResponseLength = (byte)(getGetAllAccelerometerBatteryTemperatureRegistersChainLength * (7 * 2 + 1 + 1 + 1 + 2 + 1) + 4); break;
+                        case (byte)ZalriViaRegisterSequence.AccelerometerBatteryTemperature: expectedResponseLength = (byte)(chainLength * (7 * 2 + 1 + 1 + 1 + 2 + 1) + 4); break;
                     }
                     break;
-                case 10:
+                case (byte)ZalriViaCommand.FlashPage:
                     // A coordinator page write echoes the 132-byte command and adds a 4-byte
                     // frame, 0x88 bytes in total. A module half page is 0x44 bytes.
                     expectedResponseLength = (byte)(command[0] >> 4 == 0 ? 0x88 : 0x44);
@@ -173,10 +173,10 @@ namespace ZalriVia
             UInt16 echoDelay = (UInt16)(Listen ? 110 : 120);
             // Coordinator commands and register reads are polled every 10 ms. Module page writes
             // use 50 ms. Other module commands use 110 ms when listening and 120 ms otherwise.
-            if ((command[0] >> 4) == 0 || ((command[0] & 0x0F) == 3)) echoDelay = 10; // Reduce chance of command collision
-            if ((command[0] >> 4) != 0 && ((command[0] & 0x0F) == 10)) echoDelay = 50;
+            if ((command[0] >> 4) == 0 || ((command[0] & 0x0F) == (byte)ZalriViaCommand.GetCachedRegister)) echoDelay = 10; // Reduce chance of command collision
+            if ((command[0] >> 4) != 0 && ((command[0] & 0x0F) == (byte)ZalriViaCommand.FlashPage)) echoDelay = 50;
             byte crc;
-            if ((command[0] & 0x0F) == 10) // Writing a page
+            if ((command[0] & 0x0F) == (byte)ZalriViaCommand.FlashPage) // Writing a page
             {
                 if ((command[0] >> 4) == 0)
                 {
@@ -222,7 +222,7 @@ namespace ZalriVia
                 }
                 #endregion
 
-                if ((command[0] & 0x0F) == 10) // Write page instruction
+                if ((command[0] & 0x0F) == (byte)ZalriViaCommand.FlashPage) // Write page instruction
                 {
                     // A reply that is not exactly the expected size is dropped and the page resent.
                     if (serialPort.BytesToRead != expectedResponseLength) { serialPort.DiscardInBuffer(); continue; }
@@ -277,7 +277,7 @@ namespace ZalriVia
         {
             byte[] response;
             byte[] instruction = new byte[6];
-            instruction[0] = (byte)((byte)module << 4 | 0x03);
+            instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.GetCachedRegister);
             instruction[2] = (byte)register;
             instruction[5] = 0xFF;
             response = Instruction(instruction);
@@ -290,15 +290,15 @@ namespace ZalriVia
             return GetCachedRegister(module, preset, 0xFF);
         }
 
-        internal UInt16[] GetCachedRegister(ZalriViaModule module, ZalriViaRegisterSequence preset, byte getGetAllAccelerometerBatteryTemperatureRegistersChainLength)
+        internal UInt16[] GetCachedRegister(ZalriViaModule module, ZalriViaRegisterSequence preset, byte chainLength)
         {
             byte[] response;
             UInt16[] data;
             byte[] instruction = new byte[6];
-            instruction[0] = (byte)((byte)module << 4 | 0x03);
+            instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.GetCachedRegister);
             instruction[1] = (byte)preset;
             instruction[5] = 0xFF;
-            response = Instruction(instruction, getGetAllAccelerometerBatteryTemperatureRegistersChainLength);
+            response = Instruction(instruction, chainLength);
             // One 16-bit value per 4-byte frame, taken from bytes 1 and 2.
             data = new UInt16[response.Length >> 2];
             for (int i = 0; i < data.Length; i++)
@@ -312,7 +312,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[6];
-                instruction[0] = (byte)((byte)module << 4 | 0x04);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.SetRegisterLowByte);
                 instruction[1] = (byte)register;
                 instruction[2] = data;
                 instruction[5] = 0xFF;
@@ -331,7 +331,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[6];
-                instruction[0] = (byte)((byte)module << 4 | 0x05);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.SetRegisterHighByte);
                 instruction[1] = (byte)register;
                 instruction[2] = data;
                 instruction[5] = 0xFF;
@@ -349,7 +349,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[6];
-                instruction[0] = (byte)((byte)module << 4 | 0x06);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.Reset);
                 instruction[1] = (byte)resetMode;
                 instruction[5] = 0xFF;
                 response = Instruction(instruction);
@@ -363,7 +363,7 @@ namespace ZalriVia
         {
             byte[] response;
             byte[] instruction = new byte[6];
-            instruction[0] = (byte)((byte)module << 4 | 0x07);
+            instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.ReadEeprom);
             instruction[1] = (byte)(address >> 8);
             instruction[2] = (byte)(address & 0xFF);
             instruction[5] = 0xFF;
@@ -377,7 +377,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[6];
-                instruction[0] = (byte)((byte)module << 4 | 0x08);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.WriteEeprom);
                 instruction[1] = (byte)(address >> 8);
                 instruction[2] = (byte)(address & 0xFF);
                 instruction[3] = data;
@@ -396,7 +396,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[] { 0x00, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
-                instruction[0] = (byte)((byte)module << 4 | 0x09);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.EnterFlashMode);
                 response = Instruction(instruction);
                 // Accepted when the reply's high nibble names the module being addressed.
                 if (response[0] >> 4 == (byte)module) return true;
@@ -415,7 +415,7 @@ namespace ZalriVia
             {
                 // Instruction
                 instruction = new byte[4 + 128];
-                instruction[0] = (byte)((byte)module << 4 | 0x0A);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.FlashPage);
                 instruction[1] = (byte)(address >> 8);
                 instruction[2] = (byte)(address & 0xFF);
                 // The layout is opcode, address high, address low, 128 data bytes, and a trailing
@@ -433,7 +433,7 @@ namespace ZalriVia
             {
                 // Instruction
                 instruction = new byte[6+64];
-                instruction[0] = (byte)((byte)module << 4 | 0x0A);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.FlashPage);
                 instruction[1] = (byte)(address >> 8);
                 instruction[2] = (byte)(address & 0xFF);
                 instruction[3] = 0;
@@ -466,7 +466,7 @@ namespace ZalriVia
             {
                 byte[] response;
                 byte[] instruction = new byte[6];
-                instruction[0] = (byte)((byte)module << 4 | 0x0B);
+                instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.TemporaryUseEepromData);
                 instruction[1] = (byte)useAs;
                 instruction[2] = (byte)(address >> 8);
                 instruction[3] = (byte)(address & 0xFF);
@@ -481,9 +481,9 @@ namespace ZalriVia
         internal void TemporaryRfChannel(ZalriViaModule module, ZalriViaRfChannel rfChannel)
         {
             byte[] instruction = new byte[6];
-            instruction[0] = (byte)((byte)module << 4 | 0x0B);
+            instruction[0] = (byte)((byte)module << 4 | (byte)ZalriViaCommand.TemporaryUseEepromData);
             // Opcode 0x0B with use code 3 selects the RF channel. Any reply is ignored.
-            instruction[1] = (byte)0x03;
+            instruction[1] = 0x03;
             instruction[2] = (byte)rfChannel;
             instruction[5] = 0xFF;
             Instruction(instruction);
