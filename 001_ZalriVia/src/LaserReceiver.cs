@@ -18,16 +18,16 @@ namespace ZalriVia
         public bool Enable
         {
             // Bit 14 (0x4000) of the system register is the laser enable flag.
-            get { return (((UInt16)(chain.Modules[module].SystemRegister) & 0x4000) == 0x4000); }
+            get { return (chain.Modules[module].SystemRegister & ZalriViaSystemRegister.LaserSensorMode) == ZalriViaSystemRegister.LaserSensorMode; }
             set
             {
                 // Read-modify-write that keeps the other system register bits. Two calls that
                 // overlap can lose one of the updates.
                 ZalriViaSystemRegister meta = chain.Modules[module].SystemRegister;
                 if (value)
-                    meta = (ZalriViaSystemRegister)((UInt16)(meta) | 0x4000); // Turn on laser sensing
+                    meta |= ZalriViaSystemRegister.LaserSensorMode; // Turn on laser sensing
                 else
-                    meta = (ZalriViaSystemRegister)((UInt16)(meta) & 0xBFFF); // Turn off laser sensing
+                    meta &= ~ZalriViaSystemRegister.LaserSensorMode; // Turn off laser sensing
                 chain.Modules[module].SystemRegister = meta;
             }
         }

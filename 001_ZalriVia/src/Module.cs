@@ -119,7 +119,7 @@ namespace ZalriVia
 
         public void SelfCheck()
         {
-            SelfCheck(new ZalriViaSelfCheck());
+            SelfCheck(ZalriViaSelfCheck.None);
         }
 
         public void TemporaryUseAddress(ushort address, ZalriViaEepromUse useAs)
@@ -209,14 +209,14 @@ namespace ZalriVia
 
         public bool LaserSensorMode
         {
-            get { return ((ushort)SystemRegister & 0x4000) == 0x4000; }
+            get { return (SystemRegister & ZalriViaSystemRegister.LaserSensorMode) == ZalriViaSystemRegister.LaserSensorMode; }
             set
             {
                 ZalriViaSystemRegister tempRegister = SystemRegister;
 
-                tempRegister = (ZalriViaSystemRegister)(value ?
-                    (ushort)tempRegister | 0x4000 :
-                    (ushort)tempRegister & 0xBFFF);
+                tempRegister = value ?
+                    tempRegister | ZalriViaSystemRegister.LaserSensorMode :
+                    tempRegister & ~ZalriViaSystemRegister.LaserSensorMode;
                 SystemRegister = tempRegister;
 
                 // The local flag is what the background laser loop reads, so it only follows
@@ -234,14 +234,14 @@ namespace ZalriVia
 
         public bool AlternativePriority
         {
-            get { return ((ushort)SystemRegister & 0x8000) == 0x8000; }
+            get { return (SystemRegister & ZalriViaSystemRegister.AlternativePriority) == ZalriViaSystemRegister.AlternativePriority; }
             set
             {
                 ZalriViaSystemRegister tempRegister = SystemRegister;
 
-                tempRegister = (ZalriViaSystemRegister)(value ?
-                    (ushort)tempRegister | 0x8000 :
-                    (ushort)tempRegister & 0x7FFF);
+                tempRegister = value ?
+                    tempRegister | ZalriViaSystemRegister.AlternativePriority :
+                    tempRegister & ~ZalriViaSystemRegister.AlternativePriority;
                 SystemRegister = tempRegister;
             }
         }

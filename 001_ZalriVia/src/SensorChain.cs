@@ -46,7 +46,7 @@ namespace ZalriVia
             // Shifting left one then right 17 drops the top flag bit and the low 16 module bits,
             // leaving the 47-bit serial number. An all-ones result (0x7FFFFFFFFFFF, the value of
             // an unprogrammed address) is reported as 0.
-            ulong tmp = (ulong)(address << 1) >> 17;
+            ulong tmp = (address << 1) >> 17;
             return tmp == 0x7FFFFFFFFFFF ? 0 : tmp;
         }
 
@@ -62,8 +62,8 @@ namespace ZalriVia
         {
             // The module number is stored twice, in bits 0-7 and 8-15, and the two copies must
             // agree or the address is rejected.
-            ulong module0 = (ulong)(address & (ulong)0xFF);
-            ulong module1 = (ulong)(address & (ulong)0xFF00) >> 8;
+            ulong module0 = address & 0xFF;
+            ulong module1 = (address & 0xFF00) >> 8;
             if (module0 != module1) throw new ZalriViaException("Inconsistent module descriptor in address");
             return (ZalriViaModule)module0;
         }
@@ -186,7 +186,7 @@ namespace ZalriVia
 
         public bool AutoStream()
         {
-            return ((ushort)(Modules[ZalriViaModule.Coordinator].SystemRegister) & 0x0100) == 0x0100;
+            return (Modules[ZalriViaModule.Coordinator].SystemRegister & ZalriViaSystemRegister.AutoStream) == ZalriViaSystemRegister.AutoStream;
         }
 
         public byte Length
@@ -197,7 +197,7 @@ namespace ZalriVia
 
         public bool PacketLoss
         {
-            get { return ((ushort)(Modules[ZalriViaModule.Coordinator].SystemRegister) & 0x0001) == 0x0001; }
+            get { return (Modules[ZalriViaModule.Coordinator].SystemRegister & ZalriViaSystemRegister.RecFail) == ZalriViaSystemRegister.RecFail; }
         }
 
         public void Dispose()
@@ -404,8 +404,8 @@ namespace ZalriVia
 
         public bool Search(ulong serialNumber)
         {
-            // The default search covers channel 0x1A only.
-            return Search(serialNumber, (ZalriViaRfChannel)(byte)0x1A, (ZalriViaRfChannel)(byte)0x1A).Found;
+            // The default search covers Channel 1 only.
+            return Search(serialNumber, ZalriViaRfChannel.Channel1, ZalriViaRfChannel.Channel1).Found;
         }
 
         void searchDelegate(object sender, DoWorkEventArgs e)
@@ -431,7 +431,7 @@ namespace ZalriVia
             {
                 Modules[ZalriViaModule.Coordinator].TemporaryRfChannel(rfChannel);
 
-                for (module = ZalriViaModule.Boom; (byte)module <= 6 && !bw.CancellationPending; module++)
+                for (module = ZalriViaModule.Boom; module <= ZalriViaModule.Tilt && !bw.CancellationPending; module++)
                 {
                     // The ampersand is doubled so that a Windows Forms label shows it instead of
                     // reading it as a mnemonic marker.
@@ -508,22 +508,14 @@ namespace ZalriVia
                 // coordinator's system register is the last word.
                 int iRegister = iSensor * 5;
 
-                ZalriViaAccelerometerBatteryTemperatureRegisters temp;
-
-                temp = new ZalriViaAccelerometerBatteryTemperatureRegisters();
-                tmp = temp;
+                tmp = new ZalriViaAccelerometerBatteryTemperatureRegisters();
                 tmp.accelerometer = new ushort[3] { register[iRegister], register[iRegister + 1], register[iRegister + 2] };
                 tmp.batteryVoltage = register[iRegister + 3];
                 tmp.temperature = register[iRegister + 4];
-                temp = tmp;
-                sensorBatteryTemperatureRegisters.Add(temp);
+                sensorBatteryTemperatureRegisters.Add(tmp);
             }
 
-            ZalriViaAllAccelerometerBatteryTemperatureRegisters tmp1;
-            ZalriViaAllAccelerometerBatteryTemperatureRegisters temp1;
-
-            temp1 = new ZalriViaAllAccelerometerBatteryTemperatureRegisters();
-            tmp1 = temp1;
+            ZalriViaAllAccelerometerBatteryTemperatureRegisters tmp1 = new ZalriViaAllAccelerometerBatteryTemperatureRegisters();
             tmp1.coordinatorStatusRegister = (ZalriViaSystemRegister)register[register.Length - 1];
             tmp1.sensors = (ZalriViaAccelerometerBatteryTemperatureRegisters[])sensorBatteryTemperatureRegisters.ToArray(typeof(ZalriViaAccelerometerBatteryTemperatureRegisters));
             return tmp1;
