@@ -117,7 +117,7 @@ namespace ZalriVia
         public void Trim(UInt16 bootloaderAddress)
         {
             // Remove the bootloader area in order to avoid writing to it, important if you need to 
-            // restore a working bootloader afterwards. We assume that the bootloader is below the firmware. 
+            // restore a working bootloader afterwards. We assume that the bootloader is above the firmware. 
             for (int p = firmware.Count - 1; p >= 0; p--)
                 if (((FirmwarePage)firmware[p]).Address >= bootloaderAddress) // >= because the last page will most certainly start below it but end up after it
                     firmware.RemoveAt(p);

@@ -68,7 +68,7 @@ namespace ZalriVia
         {
             try
             {
-                return Registry.GetValue(keyName, valueName, variable ? "1" : "0").ToString() == "1" ? true : false;
+                return Registry.GetValue(keyName, valueName, variable ? "1" : "0").ToString() == "1";
             }
             catch
             {

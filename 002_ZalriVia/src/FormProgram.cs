@@ -69,10 +69,7 @@ namespace ZalriVia
                 }
                 catch (Exception exception)
                 {
-                    // The library's exceptions hide Exception.Message behind a field of their own.
-                    reason = exception is SensorChainException ? ((SensorChainException)exception).Message
-                        : exception is ZalriViaException ? ((ZalriViaException)exception).Message
-                        : exception.Message;
+                    reason = exception.Message;
                     e.Result = false;
                 }
             }).DialogResult;
